@@ -23,6 +23,7 @@ internal static class Program
         // session can run its own copy.
         const string muName = @"Local\WindowPin.SingleInstance.9f2a";
         using Mutex mutex = new Mutex(true, muName, out bool firstInstance);
+        firstInstance &= MonoCompat.ClaimInstance(muName);
         if (!firstInstance)
         {
             // A second launch with a command hands it to the running copy and exits quietly; only

@@ -144,6 +144,8 @@ public sealed class PipeServer : IDisposable
 
     private static NamedPipeServerStream CreateServer(string name, int maxInstances, bool firstInstance)
     {
+        // A host without Windows accounts (Mono) can apply no ACL: the pipe is made without one.
+        if (!HasAccounts) return new NamedPipeServerStream(name, PipeDirection.InOut, maxInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 65536, 65536);
         var sd = new PipeSecurity();
         var me = WindowsIdentity.GetCurrent().User!;
         sd.SetOwner(me);
@@ -157,6 +159,8 @@ public sealed class PipeServer : IDisposable
         if (!OwnedBy(pipe, me)) { pipe.Dispose(); throw new UnauthorizedAccessException("pipe is owned by another account"); }
         return pipe;
     }
+
+    private static bool HasAccounts { get { try { return WindowsIdentity.GetCurrent().User != null; } catch { return false; } } }
 
     private static bool OwnedBy(NamedPipeServerStream pipe, SecurityIdentifier me)
     {

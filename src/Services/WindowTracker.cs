@@ -690,7 +690,7 @@ public void Rescan()
         var orphans = _forms.Where(f => f.Model.Attached && f.TargetHwnd == nint.Zero && !f.IsDisposed).ToList();
         if (orphans.Count > 0)
         {
-            var windows = WindowScanner.TopLevelWindows(attachableOnly: false);
+            var windows = WindowScanner.TopLevelWindows(includeUntitled: true);
             // 이미 붙은 창은 다른 메모가 다시 잡지 않게 제외한다.
             var attached = new Dictionary<nint, TargetSignature>();
             foreach (var f in _forms.Where(x => !x.IsDisposed && x.TargetHwnd != nint.Zero))
@@ -768,7 +768,7 @@ public void Rescan()
         sb.AppendLine("[감지된 최상위 창]");
         try
         {
-            foreach (var w in WindowScanner.TopLevelWindows(attachableOnly: false))
+            foreach (var w in WindowScanner.TopLevelWindows(includeUntitled: true))
                 sb.AppendLine($"  z={w.ZIndex,-3} proc={w.ProcessName,-20} class={w.ClassName,-28} rect={w.Rect} title={w.Title}");
         }
         catch (Exception ex) { sb.AppendLine("  열거 실패: " + ex.Message); }

@@ -16,7 +16,7 @@ internal static class Dpi
 
     private static int _system;
 
-    /// <summary>Startup DPI. Per-monitor working DPI comes from Control.DeviceDpi (see <see cref="Of"/>).</summary>
+    /// <summary>Startup DPI. Per-monitor working DPI comes from the monitor (see <see cref="Of"/>).</summary>
     public static int SystemDpi
     {
         get
@@ -25,10 +25,9 @@ internal static class Dpi
             if (_system > 0) return _system;
             try
             {
-                // the throwaway handle never gets created -> DeviceDpi falls back to the
-                // per-process/system DPI instead of a monitor hit-test
-                using var probe = new Control();
-                _system = probe.DeviceDpi;
+                // The screen's DPI, read without a handle; Mono has no Control.DeviceDpi.
+                using var g = Graphics.FromHwnd(nint.Zero);
+                _system = (int)g.DpiX;
             }
             catch { }
             if (_system <= 0) _system = 96;
@@ -40,15 +39,15 @@ internal static class Dpi
     public static int Scale(int v, int dpi) => (int)Math.Round(v * dpi / 96.0);
     public static int Scale(Control c, int v) => Scale(v, Of(c));
 
-    /// <summary>Working DPI for <paramref name="c"/>: DeviceDpi of the nearest control (itself or an
-    /// ancestor) whose handle exists, else its own DeviceDpi, else <see cref="SystemDpi"/>.</summary>
+    /// <summary>Working DPI for <paramref name="c"/>: the DPI of the monitor of the nearest control
+    /// (itself or an ancestor) whose handle exists, else <see cref="SystemDpi"/>.</summary>
     public static int Of(Control c)
     {
-        // DeviceDpi only tracks the monitor once a handle exists, so the first ancestor with a
+        // A control is only on a monitor once a handle exists, so the first ancestor with a
         // handle is used.
         for (var p = c; p != null; p = p.Parent)
-            if (p.IsHandleCreated) return p.DeviceDpi;
-        return c?.DeviceDpi ?? SystemDpi;
+            if (p.IsHandleCreated) return AtPoint(p.PointToScreen(Point.Empty));
+        return SystemDpi;
     }
 
     /// <summary>DPI of the virtual-screen point's monitor.</summary>

@@ -54,7 +54,7 @@ public sealed class RuleEditForm : Form
         // Load1 runs after Build because it fills controls that Build has already laid out. Its
         // final CheckRegex call sets the initial status line.
         Load1();
-        Dpi.Place(this, owner, center: true);
+        Dpi.Place(this, owner, overOwner: true);
     }
 
     private void Build()
