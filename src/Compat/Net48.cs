@@ -43,9 +43,12 @@ namespace WindowPin
 
     public static class Net48Compat
     {
-        extension(nint)
+        // net48 has no numeric IntPtr, so nint does not show IntPtr's members.
+        extension(nint n)
         {
             public static nint Zero => 0;
+
+            public long ToInt64() => n;
         }
 
         // net48's pipe constructor refuses option bits it does not know; the mutex already keeps
@@ -80,7 +83,7 @@ namespace WindowPin
                         int r = atvAt;
                         var (_, oidLen, oidAt) = ReadTag(der, ref r);
                         var (_, valLen, valAt) = ReadTag(der, ref r);
-                        rdn.Elements.Add((new Oid(ParseOid(der, oidAt, oidLen)), Text.Encoding.UTF8.GetString(der, valAt, valLen)));
+                        rdn.Elements.Add((new Oid(ParseOid(der, oidAt, oidLen)), System.Text.Encoding.UTF8.GetString(der, valAt, valLen)));
                         q = atvAt + atvLen;
                     }
                     list.Add(rdn);
