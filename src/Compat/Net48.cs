@@ -24,6 +24,16 @@ namespace WindowPin
     // What Mono lacks at run time.
     public static class MonoCompat
     {
+        /// <summary>Opens a URL in the desktop's handler. Mono's shell execute does not reach
+        /// xdg-open for URLs, so on Unix xdg-open is started directly.</summary>
+        public static void ShellOpen(string target)
+        {
+            var psi = Environment.OSVersion.Platform == PlatformID.Unix
+                ? new System.Diagnostics.ProcessStartInfo("xdg-open") { Arguments = "\"" + target.Replace("\"", "%22") + "\"", UseShellExecute = false }
+                : new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true };
+            System.Diagnostics.Process.Start(psi)?.Dispose();
+        }
+
         private static FileStream? _lock;
 
         /// <summary>Mono's named mutexes are per process; a record lock on a file in the temp

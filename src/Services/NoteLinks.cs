@@ -67,7 +67,7 @@ public static class NoteLinks
             {
                 case LinkKind.Web:
                 case LinkKind.Mail:
-                    Process.Start(new ProcessStartInfo(target!) { UseShellExecute = true });
+                    MonoCompat.ShellOpen(target!);
                     return true;
                 case LinkKind.Path:
                     var path = target!;
