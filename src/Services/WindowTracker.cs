@@ -92,6 +92,9 @@ public sealed class WindowTracker : IDisposable
         if (_byTarget.Count == 0)
         {
             SetPumpInterval(250);
+            // Hook events reach this thread only with its next call into user32 where no message
+            // loop carries them (Mono's stand-in), so even an idle pump makes one.
+            Native.GetForegroundWindow();
             return;
         }
 
