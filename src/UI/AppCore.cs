@@ -137,9 +137,7 @@ public sealed class AppCore : Form
         var m = NewModel(kind, "", Store.Settings.DefaultColorIndex);
         Store.Notes.Add(m);
         var f = AddFormPublic(m, toPlace: true);
-        // The tracker hears of the foreground through its hook, whose events come with this
-        // thread's next call into user32 (the stand-in's way); asking for the foreground lets them in.
-        if (onForeground && Native.GetForegroundWindow() != nint.Zero) Tracker.AttachToWindow(f, Tracker.LastForegroundWindow);
+        if (onForeground) Tracker.AttachToWindow(f, Tracker.LastForegroundWindow);
         Store.MarkDirty();
         RefreshManagerSoon();
         f.Activate();
