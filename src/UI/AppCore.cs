@@ -352,8 +352,7 @@ public sealed class AppCore : Form
     private void RegisterHotkeys()
     {
         var s = Store.Settings;
-        foreach (var kind in HotkeyKeys.Kinds) Native.UnregisterHotKey(Handle, HotkeyBase + (int)kind);
-        _hotkeys.Clear();
+        UnregisterHotkeys();
         if (!s.HotkeyEnabled) return;
         foreach (var kind in HotkeyKeys.Kinds)
         {
@@ -362,6 +361,12 @@ public sealed class AppCore : Form
             foreach (var id in set == null ? HotkeyKeys.AutoOrder(kind) : new[] { set })
                 if (TryRegister(kind, id, HotkeyBase + (int)kind)) { _hotkeys[kind] = id; break; }
         }
+    }
+
+    private void UnregisterHotkeys()
+    {
+        foreach (var kind in HotkeyKeys.Kinds) Native.UnregisterHotKey(Handle, HotkeyBase + (int)kind);
+        _hotkeys.Clear();
     }
 
     private bool TryRegister(HotkeyKind kind, string id, int slot)
@@ -623,6 +628,7 @@ public sealed class AppCore : Form
         _cmdCts.Cancel();
         _minute.Stop();
         SetMouseHook(false);
+        UnregisterHotkeys();
         _pipe?.Dispose();
         _team?.Dispose();
         News.Dispose();

@@ -71,6 +71,7 @@ public class JoinedServicesTests
         var server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(TestApp.Root, "stubs", "api", "server.py")}\" --port {port} --data \"{data}\"") { UseShellExecute = false })!;
         try
         {
+            Assert.True(TestApp.Pump(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch { return false; } }), "server");
             using var app = new TestApp($",\"ApiBase\":\"http://127.0.0.1:{port}\",\"ReceiveNews\":true,\"CheckUpdates\":true");
             var core = app.Join();
             Assert.True(TestApp.Pump(() => { _ = core.News.RefreshAsync(); return core.News.Visible().Any(i => i.Id == "n1"); }), "feed");

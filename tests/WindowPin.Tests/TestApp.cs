@@ -54,6 +54,8 @@ public sealed class TestApp : IDisposable
     /// <summary>Starts the core in this process, as Program.Main does after the store is loaded.</summary>
     public AppCore Join()
     {
+        // As on the program's own thread: continuations come back through the message loop.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var store = new NoteStore();
         store.Load();
         Loc.Init(store.Settings.Language);
@@ -117,6 +119,7 @@ public sealed class TestApp : IDisposable
         if (Core != null)
         {
             Core.ExitApp();
+            Core.Dispose();
             foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
         }
         foreach (var p in _procs)
