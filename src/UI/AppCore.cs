@@ -111,11 +111,7 @@ public sealed class AppCore : Form
     }
 
     /// <summary>A command from the command line, run once the core window is up.</summary>
-    public void QueueCommand(int cmd)
-    {
-        if (IsHandleCreated && _started) BeginInvoke(new Action(() => RunCommand(cmd)));
-        else _queued.Enqueue(cmd);
-    }
+    public void QueueCommand(int cmd) => _queued.Enqueue(cmd);
 
     private void RunCommand(int cmd)
     {
@@ -244,16 +240,14 @@ public sealed class AppCore : Form
             Loc.T("sess.mute"), () => { s.SessionLabelMutedExes.Add(sug.Exe); Store.SaveSettings(); });
     }
 
-    internal NoteForm? AddSessionLabel(nint hwnd, LabelSuggestion sug)
+    private void AddSessionLabel(nint hwnd, LabelSuggestion sug)
     {
-        if (!Native.IsWindow(hwnd)) return null;
+        if (!Native.IsWindow(hwnd)) return;
         var m = NewModel("label", sug.Text, sug.ColorIndex);
         Store.Notes.Add(m);
-        var f = AddFormPublic(m);
-        Tracker.AttachToWindow(f, hwnd);
+        Tracker.AttachToWindow(AddFormPublic(m), hwnd);
         Store.MarkDirty();
         RefreshManagerSoon();
-        return f;
     }
 
     private static string? TabHost(nint hwnd)

@@ -229,6 +229,8 @@ public class ServicesTests
         var s1 = new NoteModel { Id = "s1", Text = "hello", Shared = true, Attached = true, UpdatedAt = DateTime.Now.AddMinutes(-10) };
         var p1 = new NoteModel { Id = "p1", Text = "private" };
         a.Notes.AddRange(new[] { s1, p1 });
+        // as on the program's UI thread: the folder watcher's nudges come back through its message loop
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         using var ta = new TeamSync(a);
         using var tb = new TeamSync(b);
 
