@@ -457,7 +457,7 @@ public sealed class AppCore : Form
         BuildTray();
         if (s.ReceiveNews != _newsOn) News.SetEnabled(_newsOn = s.ReceiveNews);
         if (s.CheckUpdates != _updatesOn) News.SetUpdateEnabled(_updatesOn = s.CheckUpdates);
-        Tracker.HostProvider = s.BrowserTabs ? h => TabHost(h) ?? "" : null;
+        Tracker.HostProvider = s.BrowserTabs ? TabHost : null;
         if (s.LocalApi) { _pipe ??= new PipeServer(_rpc.Handle); _pipe.Start(); }
         else _pipe?.Stop();
         ApplyTeam();
