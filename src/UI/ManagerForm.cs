@@ -474,7 +474,6 @@ public sealed class ManagerForm : Form
         foreach (var m in res.AddedNotes)
             if (m.Live) _core.AddFormPublic(m, false);
         if (res.SettingsApplied) { store.SaveSettings(); _core.ApplySettings(); }
-        store.MarkDirty();
         store.SaveNotes();
         RefreshList();
         return res;
