@@ -566,7 +566,6 @@ public sealed class AppCore : Form
             StartPosition = FormStartPosition.Manual, Text = "WindowPin", BackColor = Theme.UiBg,
             Font = Theme.UiFont(9.5f), ClientSize = new Size(Dpi.Scale(340, Dpi.SystemDpi), Dpi.Scale(110, Dpi.SystemDpi)),
         };
-        f.Location = new Point(wa.Right - f.Width - 16, wa.Bottom - f.Height - 16);
         var lbl = new Label { Text = text, ForeColor = Theme.UiText, Dock = DockStyle.Fill, Padding = new Padding(10) };
         var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };
         void Add(string? t, Action? a)
@@ -578,6 +577,10 @@ public sealed class AppCore : Form
         }
         Add(altText, alt);
         Add(okText ?? (ok == null ? "OK" : null), ok);
+        // The width stays; the height follows the text, so a long notice is read to its end.
+        var textSize = TextRenderer.MeasureText(text, f.Font, new Size(f.ClientSize.Width - lbl.Padding.Horizontal, 0), TextFormatFlags.WordBreak);
+        f.ClientSize = new Size(f.ClientSize.Width, Math.Max(f.ClientSize.Height, textSize.Height + lbl.Padding.Vertical + bar.PreferredSize.Height));
+        f.Location = new Point(wa.Right - f.Width - 16, wa.Bottom - f.Height - 16);
         f.Controls.Add(lbl);
         f.Controls.Add(bar);
         f.Show();
