@@ -154,6 +154,10 @@ public sealed class NewsService : IDisposable
                       + "&ver=" + Uri.EscapeDataString(LegalText.Version) + "&os=win";
             var json = await Http.GetStringAsync(url).ConfigureAwait(true); // back on UI thread to update state/raise Updated
             var f = JsonSerializer.Deserialize<NewsFeed>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            // A notice the feed gives without a date counts as published when it first came, so a
+            // toast pops up once.
+            foreach (var i in f?.Items?.Where(i => i is { PublishedAt: null }) ?? [])
+                i.PublishedAt = Feed?.Items?.FirstOrDefault(o => o?.Id == i.Id)?.PublishedAt ?? DateTime.UtcNow;
             // The cache and UI change only on a successfully parsed feed, so a failed fetch keeps
             // the previous notices.
             if (f != null) { f.FetchedAt = DateTime.UtcNow; Feed = f; SaveCache(); Updated?.Invoke(); }

@@ -75,6 +75,11 @@ public class JoinedServicesTests
             using var app = new TestApp($",\"ApiBase\":\"http://127.0.0.1:{port}\",\"ReceiveNews\":true,\"CheckUpdates\":true");
             var core = app.Join();
             Assert.True(TestApp.Pump(() => { _ = core.News.RefreshAsync(); return core.News.Visible().Any(i => i.Id == "n1"); }), "feed");
+            // The toast has no date: it pops up once, not again on the next feed updates.
+            int Toasts() => Application.OpenForms.Cast<Form>().Count(f => f.Controls.OfType<Label>().Any(l => l.Text == "Hello\nnews"));
+            Assert.True(TestApp.Pump(() => Toasts() == 1), "toast");
+            TestApp.Pump(() => { _ = core.News.RefreshAsync(); return false; }, 1500);
+            Assert.Equal(1, Toasts());
             Assert.True(TestApp.Pump(() => File.Exists(Path.Combine(data, "events.jsonl"))), "events");
             var check = core.News.CheckVersionAsync(true);
             Assert.True(TestApp.Pump(() => check.IsCompleted && Application.OpenForms.OfType<UpdateForm>().Any()), "update " + check.IsCompleted + core.News.Latest?.Latest);
