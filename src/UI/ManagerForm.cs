@@ -28,6 +28,7 @@ public sealed class ManagerForm : Form
     private readonly ToolTip _tip = new();
     // Set while lists are filled, so ItemChecked and the sort controls do not save.
     private bool _filling;
+    private int _ruleClicks;
 
     public ManagerForm(AppCore core)
     {
@@ -93,7 +94,11 @@ public sealed class ManagerForm : Form
         var rules = Page(tabs, Loc.T("mgr.rules"));
         Columns(RuleList, ("mgr.col.rule", 0), ("mgr.col.adds", 260));
         RuleList.ItemChecked += OnRuleChecked;
-        RuleList.DoubleClick += (_, _) => OnEditRule();
+        // A double-click only opens the editor: the list view also flips the check box, which the
+        // rule does not take and the list puts back.
+        RuleList.DoubleClick += (_, _) => { FillRules(); OnEditRule(); };
+        RuleList.MouseDown += (_, e) => _ruleClicks = e.Clicks;
+        RuleList.MouseUp += (_, _) => _ruleClicks = 0;
         rules.Controls.Add(RuleList);
         rules.Controls.Add(Strip(DockStyle.Bottom,
             Btn(Loc.T("mgr.addRule"), (_, _) => OnAddRule(), true),
@@ -366,7 +371,7 @@ public sealed class ManagerForm : Form
 
     private void OnRuleChecked(object sender, ItemCheckedEventArgs e)
     {
-        if (_filling || e.Item.Tag is not AttachRule r || r.Enabled == e.Item.Checked) return;
+        if (_filling || _ruleClicks > 1 || e.Item.Tag is not AttachRule r || r.Enabled == e.Item.Checked) return;
         r.Enabled = e.Item.Checked;
         _core.Rules.Save();
     }

@@ -98,4 +98,29 @@ public class ManagerTests
         Assert.Empty(mgr.RuleList.Items);
         Assert.DoesNotContain(rule.Id, Saved());
     }
+
+    [Fact]
+    public void DoubleClickOnARule_OpensTheEditorAndLeavesEnabledAsItWas()
+    {
+        using var app = new TestApp();
+        var core = app.Join();
+        using var mgr = new ManagerForm(core);
+        var rule = new AttachRule { Match = { Exe = "xterm" }, Action = { Text = "PROD" } };
+        mgr.AddRule(rule);
+        mgr.Show();
+        ((TabControl)mgr.RuleList.Parent.Parent).SelectedTab = (TabPage)mgr.RuleList.Parent;
+        TestApp.Pump(() => false, 300);
+
+        bool edited = false;   // the editor is modal: a timer closes it from inside its loop
+        using var close = new System.Windows.Forms.Timer { Interval = 100 };
+        close.Tick += (_, _) => { foreach (var f in Application.OpenForms.OfType<RuleEditForm>().ToList()) { edited = true; f.Close(); } };
+        close.Start();
+        var b = mgr.RuleList.Items[0].Bounds;
+        var p = mgr.RuleList.PointToScreen(new Point(b.X + b.Width / 2, b.Y + b.Height / 2));
+        TestApp.Sh($"xdotool mousemove {p.X} {p.Y} click --repeat 2 --delay 60 1");
+        Assert.True(TestApp.Pump(() => edited), "editor not opened");
+        TestApp.Pump(() => false, 300);
+        Assert.True(rule.Enabled);
+        Assert.True(mgr.RuleList.Items[0].Checked);
+    }
 }
