@@ -254,15 +254,14 @@ static char *title_of(Window w)
     unsigned char *d = prop(w, A_NAME, A_UTF8, &n, NULL);
     if (d) { char *s = strndup((char *)d, n); XFree(d); return s; }
     if (!(d = prop(w, XA_WM_NAME, AnyPropertyType, &n, &t))) return strdup("");
-    char *s = malloc(n * 2 + 1), *o = s;
-    for (unsigned long i = 0; i < n; i++) {   /* STRING is Latin-1; others are taken as UTF-8 */
-        unsigned c = d[i];
-        if (t == XA_STRING && c >= 0x80) { *o++ = 0xC0 | (c >> 6); *o++ = 0x80 | (c & 0x3F); }
-        else *o++ = c;
-    }
-    *o = 0;
+    /* STRING (Latin-1), COMPOUND_TEXT or UTF8_STRING: Xlib converts any text property to UTF-8 */
+    XTextProperty tp = { d, t, 8, n };
+    char **list = NULL, *s = NULL;
+    int count = 0;
+    if (Xutf8TextPropertyToTextList(dpy, &tp, &list, &count) >= Success && count > 0) s = strdup(list[0]);
+    if (list) XFreeStringList(list);
     XFree(d);
-    return s;
+    return s ? s : strdup("");
 }
 
 static int utf16(const char *s, WCHAR *out, int cap)   /* out may be NULL: just count */
