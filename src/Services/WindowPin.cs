@@ -41,7 +41,7 @@ public sealed class UpdateInstaller
 
     public static string SelfPath
     {
-        get { try { return Environment.ProcessPath ?? ""; } catch { return ""; } }
+        get { try { return (Environment.OSVersion.Platform == PlatformID.Unix ? Application.ExecutablePath : Environment.ProcessPath) ?? ""; } catch { return ""; } }
     }
 
     /// <summary>
