@@ -577,12 +577,11 @@ public sealed class AppCore : Form
         }
         Add(altText, alt);
         Add(okText ?? (ok == null ? "OK" : null), ok);
-        // The width stays; the height follows the text, so a long notice is read to its end.
-        var textSize = TextRenderer.MeasureText(text, f.Font, new Size(f.ClientSize.Width - lbl.Padding.Horizontal, 0), TextFormatFlags.WordBreak);
-        f.ClientSize = new Size(f.ClientSize.Width, Math.Max(f.ClientSize.Height, textSize.Height + lbl.Padding.Vertical + bar.PreferredSize.Height));
-        f.Location = new Point(wa.Right - f.Width - 16, wa.Bottom - f.Height - 16);
         f.Controls.Add(lbl);
         f.Controls.Add(bar);
+        // The width stays; the height follows the text, so a long notice is read to its end.
+        f.ClientSize = new Size(f.ClientSize.Width, Math.Max(f.ClientSize.Height, lbl.GetPreferredSize(new Size(f.ClientSize.Width, 0)).Height + bar.Height));
+        f.Location = new Point(wa.Right - f.Width - 16, wa.Bottom - f.Height - 16);
         f.Show();
     }
 
