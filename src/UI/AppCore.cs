@@ -546,7 +546,7 @@ public sealed class AppCore : Form
         RefreshManagerSoon();
         // A toast notice pops up once: only one published after the last toast.
         var s = Store.Settings;
-        var toast = News.Visible().FirstOrDefault(i => i.Toast && (i.PublishedAt ?? DateTime.UtcNow).ToUniversalTime() > s.LastToastUtc);
+        var toast = News.Visible().FirstOrDefault(i => i.Toast && (i.PublishedAt ?? DateTime.MinValue).ToUniversalTime() > s.LastToastUtc);
         if (toast == null) return;
         s.LastToastUtc = DateTime.UtcNow;
         Store.SaveSettings();
