@@ -141,7 +141,8 @@ public sealed class ChecklistPanel : Panel
 
     private void Rebuild()
     {
-        // keep the scroll position across the rebuild
+        // keep the scroll position across the rebuild; child locations are in scrolled (visible)
+        // coordinates, so the rows are placed shifted up by it
         int scrolled = -AutoScrollPosition.Y;
         SuspendLayout();
         // Walks backwards so removal does not shift the indexes still to visit; only ItemRow
@@ -157,7 +158,7 @@ public sealed class ChecklistPanel : Panel
             if (!Shows(_items[i], _hideDone)) continue;
             var r = new ItemRow(this, i, _items[i], _color, _rowH)
             {
-                Location = new Point(0, y),
+                Location = new Point(0, y - scrolled),
                 Width = Math.Max(60, ClientSize.Width - 4),
                 Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right,
             };
@@ -172,7 +173,7 @@ public sealed class ChecklistPanel : Panel
         _add.BackColor = _color.Body;
         _add.Font = Theme.UiFont(9f);
         _add.Text = Loc.T("note.addItem");
-        _add.Location = new Point(8, y + 4);
+        _add.Location = new Point(8, y + 4 - scrolled);
         // Kept on top so rows never cover the add link.
         _add.BringToFront();
 

@@ -41,6 +41,11 @@ public class NoteFormTests
         SeenInFile(core, id, n => n.GetProperty("ChecklistMode").GetBoolean()
             && n.GetProperty("Items").EnumerateArray().Select(i => i.GetProperty("Text").GetString()).SequenceEqual(new[] { "milk", "eggs", "bread" }),
             "list items");
+        for (int i = 0; i < 20; i++) f.List.AddItem("item " + i);
+        f.List.AutoScrollPosition = new Point(0, 100);
+        f.List.AddItem("rebuilt while scrolled down");
+        Assert.True(f.List.AutoScrollPosition.Y < 0, "scrolled");
+        Assert.Equal(2 + f.List.AutoScrollPosition.Y, f.List.Controls.OfType<Panel>().Min(r => r.Top)); // no gap above the first row
         f.SetChecklist(false);
         SeenInFile(core, id, n => !n.GetProperty("ChecklistMode").GetBoolean(), "back to text");
         Assert.False(f.List.Visible);
