@@ -146,10 +146,12 @@ public static class SessionLabeler
 
     private static string? FromDbTitle(string title)
     {
-        // A dotted host anywhere in the title wins; otherwise the first segment.
-        var m = UserAtHost.Match(title);
-        if (m.Success && m.Groups["host"].Value.Contains('.')) return m.Groups["host"].Value;
-        return FirstSegment(title);
+        // A dotted host anywhere in the title wins, the last one, as an open script's file name
+        // comes before it; a version ("23.1") is no host. Otherwise the first segment.
+        string? host = null;
+        foreach (Match m in UserAtHost.Matches(title))
+            if (m.Groups["host"].Value is var h && h.Contains('.') && char.IsLetter(h[h.LastIndexOf('.') + 1])) host = h;
+        return host ?? FirstSegment(title);
     }
 
     private static string? Clean(string? s)

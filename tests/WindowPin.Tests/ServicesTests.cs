@@ -61,6 +61,8 @@ public class ServicesTests
     [InlineData("WindowsTerminal", "deploy@api.example.com: ~/app", "api.example.com")]
     [InlineData("ssms", "PRODSQL01 - Microsoft SQL Server Management Studio", "PRODSQL01")]
     [InlineData("dbeaver", "db.prod.example.com - DBeaver", "db.prod.example.com")]
+    [InlineData("dbeaver", "DBeaver 23.1 - prod.db.example.com", "prod.db.example.com")] // a version is no host
+    [InlineData("datagrip", "query.sql - db.example.com - DataGrip", "db.example.com")] // nor is the open file
     [InlineData("putty", "root@MyPC: ~", null)] // the local machine
     [InlineData("putty", "PuTTY: x", null)] // the program itself
     [InlineData("notepad", "admin@web01", null)]
