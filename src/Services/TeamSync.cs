@@ -265,7 +265,8 @@ public sealed class TeamSync : IDisposable
                     _readOffsets[path] = new ReadMark
                     {
                         Offset = endOffset, CreatedUtc = created,
-                        Tail = tail
+                        // A failed read gives no tail; the one checked before is kept.
+                        Tail = tail.Length > 0 || mark == null ? tail : mark.Tail
                     };
                 }
             }
@@ -394,6 +395,8 @@ public sealed class TeamSync : IDisposable
             if (ToUnixMs(existing.UpdatedAt) > op.Ts) return false; // 이미 더 새로운 수정이 있으면 무시
             // The delete time is local time, not op.Ts, which is the same style as UpdatedAt.
             existing.DeletedAt = DateTime.Now;
+            // The op's timestamp is stored, so an older upsert read later cannot bring it back.
+            existing.UpdatedAt = FromUnixMs(op.Ts);
             return true;
         }
 
@@ -407,6 +410,8 @@ public sealed class TeamSync : IDisposable
             op.Note.Shared = true;
             // A new note only stays attached when its target is not empty.
             op.Note.Attached = op.Note.Attached && op.Note.Target is { IsEmpty: false };
+            // As for an update below, the op's timestamp is stored.
+            op.Note.UpdatedAt = FromUnixMs(op.Ts);
             _store.Notes.Add(op.Note);
             return true;
         }

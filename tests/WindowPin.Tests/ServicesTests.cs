@@ -261,6 +261,14 @@ public class ServicesTests
         ta.Push(p1);
         tb.PullAll();
         Assert.NotNull(bs1.DeletedAt);
+        // a third client's upsert older than that delete, read after it, leaves the note deleted
+        var log = Path.Combine(folder, "windowpin-team");
+        var delTs = JsonSerializer.Deserialize<TeamOp>(File.ReadLines(Path.Combine(log, "clientA.jsonl")).Last()).Ts;
+        File.WriteAllText(Path.Combine(log, "clientC.jsonl"), JsonSerializer.Serialize(new TeamOp
+            { Ts = delTs - 1, ClientId = "clientC", NoteId = "s1", Note = new NoteModel { Id = "s1", Text = "stale from C" } }) + "\n");
+        tb.PullAll();
+        Assert.Equal("older from B", bs1.Text);
+        Assert.NotNull(bs1.DeletedAt);
 
         var s2 = new NoteModel { Id = "s2", Text = "v1", Shared = true, UpdatedAt = DateTime.Now.AddMinutes(-10) };
         a.Notes.Add(s2);
