@@ -167,10 +167,10 @@ public sealed class PipeServer : IDisposable
         try
         {
             var o = pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier));
-            // An owner that cannot be read as a SID is counted as a match.
-            return o == null || o.Equals(me);
+            // An owner that cannot be read as a SID is not counted as a match.
+            return o != null && o.Equals(me);
         }
-        catch { return true; }
+        catch { return false; }
     }
 
     private async Task AcceptLoopAsync(NamedPipeServerStream? initial, CancellationToken ct)
