@@ -205,7 +205,7 @@ public sealed class UpdateInstaller
             stage?.Invoke(UpdateStage.Done);
             return true;
         }
-        catch (OperationCanceledException) { TryDelete(newExe); return false; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { TryDelete(newExe); return false; }
         catch (Exception ex) { LastError = ex.Message; stage?.Invoke(UpdateStage.Failed); TryDelete(newExe); return false; }
     }
 

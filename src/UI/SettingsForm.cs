@@ -179,7 +179,7 @@ public sealed class SettingsForm : Form
         _btnBackupPick.Click += (_, _) =>
         {
             using var fd = new FolderBrowserDialog { Description = Loc.T("set.backupFolder") };
-            if (!string.IsNullOrEmpty(_s.BackupFolder)) fd.SelectedPath = _s.BackupFolder;
+            if (!string.IsNullOrEmpty(_txtBackupFolder.Text)) fd.SelectedPath = _txtBackupFolder.Text;
             if (fd.ShowDialog(this) == DialogResult.OK) _txtBackupFolder.Text = fd.SelectedPath;
         };
         AddRowTriple(body, Loc.T("set.backupFolder"), _txtBackupFolder, _btnBackupPick, ref y);

@@ -203,10 +203,10 @@ public sealed class UpdateForm : Form
         var kind = UpdateInstaller.DetectInstallKind();
         if (kind == InstallKind.WinGet || kind == InstallKind.Scoop)
         {
-            // Clipboard access can throw while another process holds it; the status still reports
-            // the copy.
-            try { Clipboard.SetText(UpdateInstaller.ManagerCommand(kind)); } catch { }
-            _status.Text = Loc.T("upd.copied");
+            // Clipboard access can throw while another process holds it; the status then shows
+            // the failure instead of the copy.
+            try { Clipboard.SetText(UpdateInstaller.ManagerCommand(kind)); _status.Text = Loc.T("upd.copied"); }
+            catch (Exception ex) { _status.Text = ex.Message; }
             return;
         }
 
