@@ -69,9 +69,7 @@ public sealed class RpcApi
 
         try
         {
-            int errCode = 0;
-            string? errMsg = null;
-            var result = Dispatch(method, p, out errCode, out errMsg);
+            var result = Dispatch(method, p, out int errCode, out string? errMsg);
             if (errCode != 0)
                 return hasId ? PipeServer.RpcError(id, errCode, errMsg!) : null;
             return hasId
@@ -107,7 +105,7 @@ public sealed class RpcApi
         // once it has finished.
         object? result = method switch
         {
-            "app.version" => Run(() => new { version = LegalText.Version, toolSchemaVersion = 1 }),
+            "app.version" => Run(() => new { version = LegalText.Version, toolSchemaVersion = PipeServer.ApiVersion }),
             "windows.list" => Run(() => ListWindows(p)),
             "notes.list" => Run(() => ListNotes(p)),
             "notes.search" => Run(() => SearchNotes(p)),
@@ -144,8 +142,8 @@ public sealed class RpcApi
         var list = new List<object>();
         foreach (var w in WindowScanner.TopLevelWindows(false))
         {
-            counts.TryGetValue(w.Hwnd, out var nc);
-            if (onlyWithNotes && nc == 0) continue;
+            counts.TryGetValue(w.Hwnd, out var noteCount);
+            if (onlyWithNotes && noteCount == 0) continue;
             list.Add(new
             {
                 hwnd = w.Hwnd.ToInt64(),
@@ -153,7 +151,7 @@ public sealed class RpcApi
                 exe = w.ProcessName,
                 title = w.Title,
                 @class = w.ClassName,
-                notes = nc,
+                notes = noteCount,
             });
         }
         return list;
@@ -252,14 +250,14 @@ public sealed class RpcApi
         if (q.Length == 0) return false;
         // The match is a case-insensitive substring test. A null field counts as the empty string
         // and never matches a non-empty query.
-        bool Has(string? s) =>
+        bool ContainsQuery(string? s) =>
             (s ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0;
-        if (Has(n.Text)) return true;
-        if ((n.Items ?? new List<ChecklistItem>()).Any(i => Has(i?.Text))) return true;
-        if ((n.Tags ?? new List<string>()).Any(Has)) return true;
+        if (ContainsQuery(n.Text)) return true;
+        if ((n.Items ?? new List<ChecklistItem>()).Any(i => ContainsQuery(i?.Text))) return true;
+        if ((n.Tags ?? new List<string>()).Any(ContainsQuery)) return true;
         if (n.Target != null)
         {
-            if (Has(n.Target.Title) || Has(n.Target.ProcessName)) return true;
+            if (ContainsQuery(n.Target.Title) || ContainsQuery(n.Target.ProcessName)) return true;
         }
         return false;
     }
@@ -398,18 +396,18 @@ public sealed class RpcApi
         if (p.ValueKind == JsonValueKind.Object)
         {
             r.Name = Str(p, "name") ?? "";
-            if (p.TryGetProperty("match", out var mR) && mR.ValueKind == JsonValueKind.Object)
+            if (p.TryGetProperty("match", out var match) && match.ValueKind == JsonValueKind.Object)
             {
-                r.Match.Exe = Str(mR, "exe") ?? "";
-                r.Match.TitleContains = Str(mR, "titleContains") ?? "";
-                r.Match.TitleRegex = Str(mR, "titleRegex") ?? "";
-                r.Match.ClassName = Str(mR, "class") ?? "";
+                r.Match.Exe = Str(match, "exe") ?? "";
+                r.Match.TitleContains = Str(match, "titleContains") ?? "";
+                r.Match.TitleRegex = Str(match, "titleRegex") ?? "";
+                r.Match.ClassName = Str(match, "class") ?? "";
             }
-            if (p.TryGetProperty("action", out var aR) && aR.ValueKind == JsonValueKind.Object)
+            if (p.TryGetProperty("action", out var action) && action.ValueKind == JsonValueKind.Object)
             {
-                r.Action.Kind = Str(aR, "kind") ?? "label";
-                r.Action.Text = Str(aR, "text") ?? "";
-                r.Action.ColorIndex = Math.Clamp(ColorOr(aR, "color", 0), 0, Theme.Palette.Length - 1);
+                r.Action.Kind = Str(action, "kind") ?? "label";
+                r.Action.Text = Str(action, "text") ?? "";
+                r.Action.ColorIndex = Math.Clamp(ColorOr(action, "color", 0), 0, Theme.Palette.Length - 1);
             }
             // A null once keeps the default true. Any value other than the literal true, including
             // the string "true", makes it false.

@@ -26,8 +26,7 @@ public sealed class RuleEngine
     {
         get
         {
-            var s = _store.Settings;
-            return s.Rules ??= new List<AttachRule>();
+            return _store.Settings.Rules ??= new List<AttachRule>();
         }
     }
 

@@ -99,10 +99,10 @@ public static class SessionLabeler
         }
     }
 
-    private static bool Contains(string[] set, string e)
+    private static bool Contains(string[] set, string key)
     {
         foreach (var s in set)
-            if (s == e) return true;
+            if (s == key) return true;
         return false;
     }
 

@@ -146,12 +146,12 @@ public static class SnapEngine
                 };
                 // Absolute values are used because the note can stick out past the window, and
                 // then one of the raw differences is negative.
-                bool preferHL = Math.Abs(noteRect.Left - t.Left) <= Math.Abs(t.Right - noteRect.Right);
-                bool preferVT = Math.Abs(noteRect.Top - t.Top) <= Math.Abs(t.Bottom - noteRect.Bottom);
-                r.HAlign = preferHL ? Align.Start : Align.End;
-                r.VAlign = preferVT ? Align.Start : Align.End;
-                r.OffsetX = preferHL ? noteRect.Left - t.Left : t.Right - noteRect.Right;
-                r.OffsetY = preferVT ? noteRect.Top - t.Top : t.Bottom - noteRect.Bottom;
+                bool preferHLeft = Math.Abs(noteRect.Left - t.Left) <= Math.Abs(t.Right - noteRect.Right);
+                bool preferVTop = Math.Abs(noteRect.Top - t.Top) <= Math.Abs(t.Bottom - noteRect.Bottom);
+                r.HAlign = preferHLeft ? Align.Start : Align.End;
+                r.VAlign = preferVTop ? Align.Start : Align.End;
+                r.OffsetX = preferHLeft ? noteRect.Left - t.Left : t.Right - noteRect.Right;
+                r.OffsetY = preferVTop ? noteRect.Top - t.Top : t.Bottom - noteRect.Bottom;
                 return r;
             }
         }

@@ -6,7 +6,7 @@ namespace WindowPin.Services;
 public sealed class TeamOp
 {
     /// <summary>
-    /// Timestamp of the operation. Its unit is not set here.
+    /// Timestamp of the operation, in Unix milliseconds (UTC).
     /// </summary>
     public long Ts { get; set; }
     public string ClientId { get; set; } = "";

@@ -23,7 +23,7 @@ public sealed class TeamSync : IDisposable
     private readonly NoteStore _store;
     private readonly System.Windows.Forms.Timer _poll;       // 들어오는 쪽 백스톱 폴링
     private FileSystemWatcher? _watcher;                     // 들어오는 쪽 — 남의 저장을 즉시 감지
-    private readonly Dictionary<string, ReadMark> _readOffsets = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, ReadMark> _readMarks = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _gate = new();
     private readonly SynchronizationContext? _ui;           // 파일 이벤트는 스레드풀에서 날아옴
     private bool _disposed;
@@ -124,7 +124,7 @@ public sealed class TeamSync : IDisposable
         _watcher = null;
         // Clearing the offsets makes the next Start read every log from 0; Merge's timestamp
         // checks stop old ops from being applied twice.
-        lock (_gate) _readOffsets.Clear(); // 다음 켜짐 때 처음부터 다시 — 놓친 연산 보정
+        lock (_gate) _readMarks.Clear(); // 다음 켜짐 때 처음부터 다시 — 놓친 연산 보정
     }
 
     /// <summary>로컬 편집/삭제를 내 로그에 연산으로 기록(최신 상태가 아니라 의도를 보낸다).</summary>
@@ -231,11 +231,11 @@ public sealed class TeamSync : IDisposable
             var mine = Path.GetFileName(MyFile);
             foreach (var path in Directory.GetFiles(root, "*.jsonl"))
             {
-                // The own log is matched by name without case, the same as _readOffsets keys,
+                // The own log is matched by name without case, the same as _readMarks keys,
                 // because Windows paths ignore case.
                 if (string.Equals(Path.GetFileName(path), mine, StringComparison.OrdinalIgnoreCase)) continue;
                 ReadMark? mark;
-                lock (_gate) _readOffsets.TryGetValue(path, out mark);
+                lock (_gate) _readMarks.TryGetValue(path, out mark);
                 long size = 0;
                 DateTime created;
                 try
@@ -262,7 +262,7 @@ public sealed class TeamSync : IDisposable
 
                 lock (_gate)
                 {
-                    _readOffsets[path] = new ReadMark
+                    _readMarks[path] = new ReadMark
                     {
                         Offset = endOffset, CreatedUtc = created,
                         // A failed read gives no tail; the one checked before is kept.
