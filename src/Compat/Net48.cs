@@ -77,16 +77,16 @@ namespace WindowPin
         extension(X500DistinguishedName dn)
         {
             // Reads the DER of the name: a SEQUENCE of SETs, each of SEQUENCE { OID, value }.
-            public IEnumerable<Rdn> EnumerateRelativeDistinguishedNames()
+            public IEnumerable<X500RelativeDistinguishedName> EnumerateRelativeDistinguishedNames()
             {
                 var der = dn.RawData;
                 int p = 0;
                 var (_, seqLen, seqAt) = ReadTag(der, ref p);
-                var list = new List<Rdn>();
+                var list = new List<X500RelativeDistinguishedName>();
                 for (p = seqAt; p < seqAt + seqLen;)
                 {
                     var (_, setLen, setAt) = ReadTag(der, ref p);
-                    var rdn = new Rdn();
+                    var rdn = new X500RelativeDistinguishedName();
                     for (int q = setAt; q < setAt + setLen;)
                     {
                         var (_, atvLen, atvAt) = ReadTag(der, ref q);
@@ -130,7 +130,7 @@ namespace WindowPin
             return string.Join(".", parts);
         }
 
-        public sealed class Rdn
+        public sealed class X500RelativeDistinguishedName
         {
             internal readonly List<(Oid type, string value)> Elements = new();
 

@@ -179,21 +179,21 @@ namespace WindowPin.Services
                 using (JsonDocument doc = JsonDocument.Parse(json))
                 {
                     root = doc.RootElement;
-                    JsonElement? set = null;
+                    JsonElement? settingsJson = null;
                     foreach (JsonProperty p in root.EnumerateObject())
-                        if (string.Equals(p.Name, "Settings", StringComparison.OrdinalIgnoreCase)) { set = p.Value; break; }
-                    if (set == null || set.Value.ValueKind != JsonValueKind.Object) return;
-                    if (!HasProperty("FindHotkey", set.Value)) s.FindHotkey = null;
-                    if (!HasProperty("NewNoteHotkey", set.Value)) s.NewNoteHotkey = null;
-                    if (!HasProperty("LabelHotkey", set.Value)) s.LabelHotkey = null;
+                        if (string.Equals(p.Name, "Settings", StringComparison.OrdinalIgnoreCase)) { settingsJson = p.Value; break; }
+                    if (settingsJson == null || settingsJson.Value.ValueKind != JsonValueKind.Object) return;
+                    if (!HasProperty("FindHotkey", settingsJson.Value)) s.FindHotkey = null;
+                    if (!HasProperty("NewNoteHotkey", settingsJson.Value)) s.NewNoteHotkey = null;
+                    if (!HasProperty("LabelHotkey", settingsJson.Value)) s.LabelHotkey = null;
                 }
             }
             catch { }
         }
 
-        static bool HasProperty(string name, JsonElement set)
+        static bool HasProperty(string name, JsonElement obj)
         {
-            foreach (JsonProperty p in set.EnumerateObject())
+            foreach (JsonProperty p in obj.EnumerateObject())
                 if (string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
@@ -354,7 +354,7 @@ namespace WindowPin.Services
             // the nearer edge.
             if (n.Opacity < 0.35 || n.Opacity > 1.0) n.Opacity = 0.97;
             // An index outside the palette resets to the first color.
-            if (n.ColorIndex < 0 || n.ColorIndex >= WindowPin.UI.Theme.Palette.Length) n.ColorIndex = 0;
+            if (n.ColorIndex < 0 || n.ColorIndex >= Theme.Palette.Length) n.ColorIndex = 0;
             if (n.FontScale < 0.7 || n.FontScale > 2.0) n.FontScale = 1.0;
             if (string.IsNullOrEmpty(n.ReminderRepeat)) n.ReminderRepeat = "none";
             if (string.IsNullOrEmpty(n.LabelStyle)) n.LabelStyle = "tab";

@@ -12,8 +12,6 @@ using WindowPin.Interop;
 using WindowPin.Models;
 namespace WindowPin.Services;
 
-// ================================================================== 业务层
-
 /// <summary>
 /// 自更新安装器（仅 Portable 形态且可写时）：下载 → SHA256 核验 → Authenticode 校验（信任链 + 发布者 CN）
 /// → 版本核验 → 临时 cmd 命令替换并重启。绝不执行远端内容。
@@ -128,10 +126,10 @@ public sealed class UpdateInstaller
         {
             try
             {
-                var base2 = Path.Combine(root, "shared", "Microsoft.WindowsDesktop.App");
+                var desktopRuntimeDir = Path.Combine(root, "shared", "Microsoft.WindowsDesktop.App");
                 // Matching major + ".*" finds any patch level, for example "8.0.11" for major 8.
                 // An unreadable root is skipped rather than failing the whole check.
-                if (Directory.Exists(base2) && Directory.EnumerateDirectories(base2, major + ".*").Any()) return true;
+                if (Directory.Exists(desktopRuntimeDir) && Directory.EnumerateDirectories(desktopRuntimeDir, major + ".*").Any()) return true;
             }
             catch { }
         }
@@ -347,9 +345,9 @@ public sealed class UpdateInstaller
             // returned.
             int rc = Native.WinVerifyTrust(IntPtr.Zero, ref action, dataPtr);
             // 释放 state data
-            var d2 = Marshal.PtrToStructure<Native.WINTRUST_DATA>(dataPtr);
-            d2.dwStateAction = Native.WTD_STATEACTION_CLOSE;
-            Marshal.StructureToPtr(d2, dataPtr, false);
+            var closeData = Marshal.PtrToStructure<Native.WINTRUST_DATA>(dataPtr);
+            closeData.dwStateAction = Native.WTD_STATEACTION_CLOSE;
+            Marshal.StructureToPtr(closeData, dataPtr, false);
             Native.WinVerifyTrust(IntPtr.Zero, ref action, dataPtr);
             return rc;
         }

@@ -55,12 +55,12 @@ public sealed class WindowTracker : IDisposable
 
     public bool TabAllows(NoteForm f)
     {
-        var target = f?.Model?.UrlHost;
-        if (string.IsNullOrEmpty(target) || HostProvider is not { } p) return true;
+        var noteHost = f?.Model?.UrlHost;
+        if (string.IsNullOrEmpty(noteHost) || HostProvider is not { } p) return true;
         string host;
         try { host = p(f!.TargetHwnd); }
         catch { return true; }
-        return BrowserTab.Matches(target!, host);
+        return BrowserTab.Matches(noteHost!, host);
     }
 
     public WindowTracker(NoteStore store)
@@ -267,25 +267,25 @@ public sealed class WindowTracker : IDisposable
             ProcessName = WindowScanner.ProcessNameOf(hwnd),
             Rect = r,
         };
-        var work = SystemInformation.VirtualScreen;
+        var screen = SystemInformation.VirtualScreen;
         SnapResult snap;
         if (f.Model.IsLabel)
         {
             // 단일 선은 제목줄 '바로 위'에 붙인다. 위 공간이 없으면 창 안쪽으로 폴백.
-            bool above = r.Top - f.Height - 2 >= work.Top;
+            bool above = r.Top - f.Height - 2 >= screen.Top;
             snap = new SnapResult
             {
                 Hwnd = hwnd, Window = info,
                 Side = above ? AnchorSide.Top : AnchorSide.Inside,
                 HAlign = Align.Start, VAlign = Align.Start,
-                OffsetX = above ? 12 : 12, OffsetY = above ? 2 : 6,
+                OffsetX = 12, OffsetY = above ? 2 : 6,
             };
         }
         else
         {
             // Example: window right 1800, gap 8, note width 200 fits only if the virtual screen
             // reaches 2008.
-            bool rightFits = r.Right + _store.Settings.SnapGap + f.Width <= work.Right;
+            bool rightFits = r.Right + _store.Settings.SnapGap + f.Width <= screen.Right;
             snap = new SnapResult
             {
                 Hwnd = hwnd, Window = info,
@@ -621,7 +621,7 @@ public sealed class WindowTracker : IDisposable
     // ---- 뜬 창 감지 ----
     private const int AnnouncedMax = 512;
     private readonly HashSet<nint> _announced = new();
-    // 진단: 후보를 찾지 못해 대기하는 메모(원인 파악·안내 문구용)
+    // 진단: 후보가 여럿이라 대기하는 메모(원인 파악·안내 문구용)
     private readonly HashSet<string> _ambiguous = new(StringComparer.Ordinal);
 
     /// <summary>새로 나타난, 붙일 수 있는 창을 한 번만 알린다.</summary>
@@ -678,16 +678,16 @@ public sealed class WindowTracker : IDisposable
         if (!Native.IsWindow(f.TargetHwnd)) return;
         try
         {
-            var oldPrefix = f.Model.Target?.TitleContains ?? "";
+            var titleKey = f.Model.Target?.TitleContains ?? "";
             var sig = WindowScanner.SignatureOf(f.TargetHwnd);
-            sig.TitleContains = oldPrefix;
+            sig.TitleContains = titleKey;
             f.Model.Target = sig;
             _store.MarkDirty();
         }
         catch { /* 기록 실패가 실행을 멈추지 않게 */ }
     }
 
-public void Rescan()
+    public void Rescan()
     {
         if (_disposed) return;
         var orphans = _forms.Where(f => f.Model.Attached && f.TargetHwnd == nint.Zero && !f.IsDisposed).ToList();
@@ -705,10 +705,10 @@ public void Rescan()
                 // notes on one window can all find it again.
                 foreach (var kv in attached)
                     if (kv.Value is null || !kv.Value.SameAs(f.Model.Target)) exclude.Add(kv.Key);
-                var hit = WindowScanner.FindBestMatch(f.Model.Target!, windows, exclude, out bool amb);
+                var hit = WindowScanner.FindBestMatch(f.Model.Target!, windows, exclude, out bool ambiguous);
                 // With several equal candidates the note stays unattached and is marked ambiguous,
                 // rather than guessing a window.
-                if (amb) { _ambiguous.Add(f.Model.Id); continue; }
+                if (ambiguous) { _ambiguous.Add(f.Model.Id); continue; }
                 _ambiguous.Remove(f.Model.Id);
                 if (hit != nint.Zero)
                 {
@@ -738,7 +738,7 @@ public void Rescan()
     {
         var sb = new System.Text.StringBuilder();
         sb.AppendLine("WindowPin 진단 - " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-        sb.AppendLine("프로세스 권한 상승(관리자) 여부: " + IsElevated());
+        sb.AppendLine("프로세스 권한 상승(관리자) 여부: " + ElevationText());
         sb.AppendLine("WinEvent 후크 설치 수: " + HooksInstalled + " / 6");
         sb.AppendLine("폴링 주기(ms): " + _pump.Interval + "   추적 중인 대상 창 수: " + _byTarget.Count);
         sb.AppendLine("가상 데스크톱 연동: " + (VirtualDesktop.Available ? "사용 가능" : "사용 불가(이 Windows 에서 인터페이스를 얻지 못함)"));
@@ -778,7 +778,7 @@ public void Rescan()
         return sb.ToString();
     }
 
-private static string IsElevated()
+    private static string ElevationText()
     {
         try
         {
