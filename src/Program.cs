@@ -21,9 +21,9 @@ internal static class Program
 
         // The mutex name starts with Local\, so there is one instance per user session; another
         // session can run its own copy.
-        const string muName = @"Local\WindowPin.SingleInstance.9f2a";
-        using Mutex mutex = new Mutex(true, muName, out bool firstInstance);
-        firstInstance &= MonoCompat.ClaimInstance(muName);
+        const string mutexName = @"Local\WindowPin.SingleInstance.9f2a";
+        using Mutex mutex = new Mutex(true, mutexName, out bool firstInstance);
+        firstInstance &= MonoCompat.ClaimInstance(mutexName);
         if (!firstInstance)
         {
             // A second launch with a command hands it to the running copy and exits quietly; only

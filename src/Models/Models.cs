@@ -869,9 +869,9 @@ public static class HotkeyKeys
 
     private static readonly Choice[] Find = new[]
     {
-        new Choice("ctrl+alt+shift+f", ModCtrl | ModAlt | ModShift, VK_F, "Ctrl+Alt+Shift+F", true),
-        new Choice("win+alt+f", ModWin | ModAlt, VK_F, "Win+Alt+F", true),
-        new Choice("ctrl+shift+f", ModCtrl | ModShift, VK_F, "Ctrl+Shift+F", false),
+        new Choice(FindKeys.Default, ModCtrl | ModAlt | ModShift, VK_F, "Ctrl+Alt+Shift+F", true),
+        new Choice(FindKeys.WinAlt, ModWin | ModAlt, VK_F, "Win+Alt+F", true),
+        new Choice(FindKeys.Legacy, ModCtrl | ModShift, VK_F, "Ctrl+Shift+F", false),
         new Choice(Off, 0, 0, "", false),
     };
 

@@ -35,17 +35,17 @@ public static class BrowserTab
         {
             if (automation.ElementFromHandle(hwnd, out var root) != 0 || root == null) return null;
             // Adres çubuğu: değer deseni olan Edit denetimleri aranır; değeri host'a çevrilebilen ilk sonuç döner.
-            if (automation.CreatePropertyCondition(30003, 50004, out var ctCond) == 0 && ctCond != null &&
-                automation.CreatePropertyCondition(30043, true, out var clCond) == 0 && clCond != null &&
-                automation.CreateAndCondition(ctCond, clCond, out var combo) == 0 && combo != null &&
-                root.FindAll(4 /*Descendants*/, combo, out var comboHits) == 0 && comboHits != null &&
-                comboHits.get_Length(out int cn) == 0)
+            if (automation.CreatePropertyCondition(30003, 50004, out var editCond) == 0 && editCond != null &&
+                automation.CreatePropertyCondition(30043, true, out var valueCond) == 0 && valueCond != null &&
+                automation.CreateAndCondition(editCond, valueCond, out var editWithValue) == 0 && editWithValue != null &&
+                root.FindAll(4 /*Descendants*/, editWithValue, out var edits) == 0 && edits != null &&
+                edits.get_Length(out int count) == 0)
             {
                 // Checks at most 8 matches to limit cross-process UI Automation calls on large
                 // trees.
-                int cm = Math.Min(cn, 8);
-                for (int i = 0; i < cm; i++)
-                    if (comboHits.GetElement(i, out var e) == 0 && e != null && e.GetCurrentPropertyValue(30045, out var v) == 0 &&
+                int limit = Math.Min(count, 8);
+                for (int i = 0; i < limit; i++)
+                    if (edits.GetElement(i, out var e) == 0 && e != null && e.GetCurrentPropertyValue(30045, out var v) == 0 &&
                         HostFromAddressBar(v as string) is { } h) return h;
             }
         }
@@ -57,19 +57,19 @@ public static class BrowserTab
     public static string HostFromAddressBar(string value)
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
-        string d = value.Trim();
+        string text = value.Trim();
         // Text longer than 2048 characters is rejected outright.
-        if (d.Length > 2048) return null;
-        if (d.IndexOf(' ') >= 0) return null;                    // boşluk içeren metin adres değil, arama
+        if (text.Length > 2048) return null;
+        if (text.IndexOf(' ') >= 0) return null;                    // boşluk içeren metin adres değil, arama
         // A protocol-relative "//host/path" is reduced to "host/path" before the scheme check.
-        if (d.StartsWith("//", StringComparison.Ordinal)) d = d.Substring(2);
-        if (d.Length == 0) return null;
+        if (text.StartsWith("//", StringComparison.Ordinal)) text = text.Substring(2);
+        if (text.Length == 0) return null;
 
-        string work = d;
-        int colon = d.IndexOf(':');
+        string work = text;
+        int colon = text.IndexOf(':');
         if (colon > 0)
         {
-            string scheme = d.Substring(0, colon), rest = d.Substring(colon + 1);
+            string scheme = text.Substring(0, colon), rest = text.Substring(colon + 1);
             // "localhost:8080" looks like a scheme followed by digits, so a colon followed by
             // digits is read as a port, not a scheme. Any real scheme other than http or https,
             // such as file: or about:, yields no host.
@@ -78,7 +78,7 @@ public static class BrowserTab
                 if (!scheme.Equals("http", StringComparison.OrdinalIgnoreCase) && !scheme.Equals("https", StringComparison.OrdinalIgnoreCase)) return null;
             }
             else if (IsSchemeName(scheme) && IsAllDigits(TakeWhileDigits(rest)) && TakeWhileDigits(rest).Length > 0)
-                work = "https://" + d; // "host:port" biçimi
+                work = "https://" + text; // "host:port" biçimi
         }
         if (!work.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !work.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             work = "https://" + work;                                         // şemasız "domain/path"

@@ -64,7 +64,7 @@ public sealed class NewsService : IDisposable
     {
         LoadCache();
         // Raised before any network call so cached notices render even when offline.
-        Updated?.Invoke(); // render cached notices immediately
+        Updated?.Invoke();
         if (_store.Settings.ReceiveNews) _timer.Start();
         if (_store.Settings.CheckUpdates) _updTimer.Start();
     }

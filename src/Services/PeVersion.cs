@@ -52,28 +52,28 @@ public static class PeVersion
             using var br = new BinaryReader(fs);
             if (fs.Length < 0x40 || br.ReadUInt16() != 0x5A4D) return null;   // not MZ
             fs.Position = 0x3C;
-            int e = br.ReadInt32();
+            int peOffset = br.ReadInt32();
             // The PE header offset must leave room for the 4-byte signature and the 20-byte file
             // header.
-            if (e <= 0 || e > fs.Length - 24) return null;
-            fs.Position = e;
+            if (peOffset <= 0 || peOffset > fs.Length - 24) return null;
+            fs.Position = peOffset;
             if (br.ReadUInt32() != 0x00004550) return null;            // not PE\0\0
-            fs.Position = e + 6;   int sections = br.ReadUInt16();
-            fs.Position = e + 20;  int optSize = br.ReadUInt16();
+            fs.Position = peOffset + 6;   int sections = br.ReadUInt16();
+            fs.Position = peOffset + 20;  int optSize = br.ReadUInt16();
             // The section table follows the optional header, and its size is read from the file
-            // header rather than assumed. Each entry is 40 bytes: the name at 0, size at 16 and
-            // address at 20.
-            long table = e + 24 + optSize;
+            // header rather than assumed. Each entry is 40 bytes: the name at 0, raw data size at
+            // 16 and its file offset at 20.
+            long table = peOffset + 24 + optSize;
             for (int i = 0; i < sections && i < 96; i++)              // cap against corrupt counts
             {
                 fs.Position = table + 40 * i;
                 string name = Encoding.ASCII.GetString(br.ReadBytes(8)).TrimEnd('\0');
                 fs.Position = table + 40 * i + 16;
-                uint size = br.ReadUInt32(), rva = br.ReadUInt32();
+                uint size = br.ReadUInt32(), rawOffset = br.ReadUInt32();
                 if (name != ".rsrc") continue;
                 // An empty or over-64 MB section yields null rather than a huge read.
-                if (size == 0 || size > 64 * 1024 * 1024 || (long)rva + size > fs.Length) return null;
-                fs.Position = rva;
+                if (size == 0 || size > 64 * 1024 * 1024 || (long)rawOffset + size > fs.Length) return null;
+                fs.Position = rawOffset;
                 return br.ReadBytes((int)size);
             }
         }
