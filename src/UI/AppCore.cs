@@ -97,11 +97,11 @@ public sealed class AppCore : Form
         if (!string.IsNullOrEmpty(s.UpdatedFromVersion))
         {
             // Shown once after an update; the installer set these before the restart.
-            var notes = new VersionInfo { Latest = LegalText.Version, Notes = s.UpdatedNotes };
+            var installed = new VersionInfo { Latest = LegalText.Version, Notes = s.UpdatedNotes };
             s.UpdatedFromVersion = "";
             s.UpdatedNotes = "";
             Store.SaveSettings();
-            UpdateForm.PostInstall(this, notes).Show();
+            UpdateForm.PostInstall(this, installed).Show();
         }
 
         _minute.Start();
@@ -390,9 +390,9 @@ public sealed class AppCore : Form
         var c = HotkeyKeys.Get(kind, key);
         if (c.Vk == 0 || (c.Mods & HotkeyKeys.ModWin) != 0) return false;
         var state = new byte[256];
-        if ((c.Mods & HotkeyKeys.ModCtrl) != 0) state[0x11] = 0x80;
-        if ((c.Mods & HotkeyKeys.ModAlt) != 0) state[0x12] = 0x80;
-        if ((c.Mods & HotkeyKeys.ModShift) != 0) state[0x10] = 0x80;
+        if ((c.Mods & HotkeyKeys.ModCtrl) != 0) state[Native.VK_CONTROL] = 0x80;
+        if ((c.Mods & HotkeyKeys.ModAlt) != 0) state[Native.VK_MENU] = 0x80;
+        if ((c.Mods & HotkeyKeys.ModShift) != 0) state[Native.VK_SHIFT] = 0x80;
         var buf = new StringBuilder(8);
         try
         {

@@ -193,7 +193,7 @@ public sealed class ChecklistPanel : Panel
         private readonly TextBox _text;
         private readonly GlyphButton _del;
         private readonly NoteColor _c;
-        private Font _derived;          // strikeout copy of the owner's font, owned by this row
+        private Font _strikeFont;       // strikeout copy of the owner's font, owned by this row
 
         public ItemRow(ChecklistPanel owner, int index, ChecklistItem item, NoteColor color, int rowH)
         {
@@ -278,12 +278,12 @@ public sealed class ChecklistPanel : Panel
 
         private void ApplyStrike()
         {
-            var baseF = _owner.Font;
-            var old = _derived;
+            var baseFont = _owner.Font;
+            var old = _strikeFont;
             // A new strikeout font is made before the old one is disposed, so the text box never
             // holds a disposed font.
-            _derived = _item.Done ? new Font(baseF, FontStyle.Strikeout) : null;
-            _text.Font = _derived ?? baseF;
+            _strikeFont = _item.Done ? new Font(baseFont, FontStyle.Strikeout) : null;
+            _text.Font = _strikeFont ?? baseFont;
             try { old?.Dispose(); } catch { }
             _text.ForeColor = _item.Done ? _c.Sub : _c.Text;
         }
@@ -292,7 +292,7 @@ public sealed class ChecklistPanel : Panel
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) { try { _derived?.Dispose(); } catch { } _derived = null; }
+            if (disposing) { try { _strikeFont?.Dispose(); } catch { } _strikeFont = null; }
             base.Dispose(disposing);
         }
     }

@@ -4,7 +4,7 @@ using WindowPin.Services;
 namespace WindowPin.UI;
 
 /// <summary>
-/// Find: searches the live notes as you type with the rule of notes.search (RpcApi.SearchMatches:
+/// Searches the live notes as you type with the rule of notes.search (RpcApi.SearchMatches:
 /// text, items, tags, window) and brings the chosen note forward. Empty: every live note, newest first.
 /// </summary>
 public sealed class FinderForm : Form

@@ -248,7 +248,7 @@ public sealed class ManagerForm : Form
 
     private void FillRules()
     {
-        string keep = (SelectedRule())?.Id;
+        string keep = SelectedRule()?.Id;
         _filling = true;
         RuleList.BeginUpdate();
         RuleList.Items.Clear();
@@ -266,7 +266,7 @@ public sealed class ManagerForm : Form
 
     private void FillNews()
     {
-        string keep = (NewsList.SelectedItems.Count > 0 ? NewsList.SelectedItems[0].Tag as NewsItem : null)?.Id;
+        string keep = SelectedNews()?.Id;
         var items = _core.News.Visible();
         NewsList.BeginUpdate();
         NewsList.Items.Clear();

@@ -27,7 +27,7 @@ public sealed class ReminderForm : Form
         // call below depends on it, so it must be set before Build.
         _dpi = Dpi.ForOwner(owner);
         Text = Loc.T("rem.title");
-        // WHY: 모든 좌표를 96 DPI 기준 디자인 픽셀로 잡고 우리가 S()로 직접 스케일
+        // 모든 좌표를 96 DPI 기준 디자인 픽셀로 잡고 우리가 S()로 직접 스케일
         // 한다. 자동 스케일(서로 다른 모니터에서 따로 띄우는 폼에는 부정확)에 의존하지 않음.
         AutoScaleMode = AutoScaleMode.None;
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -111,7 +111,7 @@ public sealed class ReminderForm : Form
             DropDownStyle = ComboBoxStyle.DropDownList,
             Left = labelW, Top = y, Width = S(160)
         };
-        // WHY: cboRepeat 항목이 "none"/"daily"/... 영문 키. 표시는 한국어(Loc.T), 값은 키 그대로.
+        // cboRepeat 항목이 "none"/"daily"/... 영문 키. 표시는 한국어(Loc.T), 값은 키 그대로.
         var repeatKeys = new[] { "none", "daily", "weekdays", "weekly" };
         var repeatLabels = new[] { Loc.T("rem.repeat.none"), Loc.T("rem.repeat.daily"),
                                    Loc.T("rem.repeat.weekdays"), Loc.T("rem.repeat.weekly") };
@@ -161,7 +161,7 @@ public sealed class ReminderForm : Form
 
         root.Controls.AddRange(new Control[] { save, clear, cancel });
 
-        // WHY: 컨텐츠 폭은 가장 넓은 요소(프리셋 줄·픽커·버튼 줄) 기준으로 자동 산정한다.
+        // 컨텐츠 폭은 가장 넓은 요소(프리셋 줄·픽커·버튼 줄) 기준으로 자동 산정한다.
         int contentW = Math.Max(Math.Max(presetX - S(6), _dtp.Right), cancel.Right);
         int w = Math.Max(S(300), contentW + pad);
         // The height is derived from the last row, so it must be set after all controls are

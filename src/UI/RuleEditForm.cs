@@ -6,11 +6,11 @@ namespace WindowPin.UI;
 
 /// <summary>
 /// 자동 붙이기 규칙 편집 — 조건(Match)과 붙일 내용(라벨/메모)을 채운다.
-///   Bind: _r에 입력을 그대로 묶는다(조건은 RuleMatch, ColorIndex 는 인덱스,
-///         once 는 체크박스).
-///   Display: 정규식은 칠 때(TextChanged)마다 검증 — 상태는 문구+색
-///            (정규식 유효는 텍스트의 순수 파생).
-///   Act: 열림 시 한 번 / 저장(조건 없음 방어 → _r에 반영 → DialogResult.OK + Close).
+///   _rule에 입력을 그대로 묶는다(조건은 RuleMatch, ColorIndex 는 인덱스,
+///   once 는 체크박스).
+///   정규식은 칠 때(TextChanged)마다 검증 — 상태는 문구+색
+///   (정규식 유효는 텍스트의 순수 파생).
+///   열림 시 한 번 / 저장(조건 없음 방어 → _rule에 반영 → DialogResult.OK + Close).
 /// </summary>
 public sealed class RuleEditForm : Form
 {
@@ -18,7 +18,7 @@ public sealed class RuleEditForm : Form
     /// The caller's rule object is edited in place, and only when Save succeeds. Cancel leaves it
     /// untouched.
     /// </summary>
-    private readonly AttachRule _r;
+    private readonly AttachRule _rule;
     // DPI 스케일 계수 (Form 생성 시점에는 핸들이 없으므로 owner 기준으로 계산).
     private readonly int _dpi;
     private int S(int v) => Dpi.Scale(v, _dpi);
@@ -37,10 +37,10 @@ public sealed class RuleEditForm : Form
 
     public RuleEditForm(AttachRule rule, IWin32Window? owner = null)
     {
-        _r = rule;
+        _rule = rule;
         _dpi = Dpi.ForOwner(owner);
         Text = Loc.T("rule.title");
-        // WHY: 모든 좌표를 96 DPI 기준 디자인 픽셀로 잡고 우리가 S()로 직접 스케일
+        // 모든 좌표를 96 DPI 기준 디자인 픽셀로 잡고 우리가 S()로 직접 스케일
         // 한다. 자동 스케일(서로 다른 모니터에서 따로 띄우는 폼에는 부정확)에 의존하지 않음.
         AutoScaleMode = AutoScaleMode.None;
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -51,9 +51,9 @@ public sealed class RuleEditForm : Form
         ForeColor = Theme.UiText;
         Icon = Theme.AppIcon;
         Build();
-        // Load1 runs after Build because it fills controls that Build has already laid out. Its
+        // LoadRule runs after Build because it fills controls that Build has already laid out. Its
         // final CheckRegex call sets the initial status line.
-        Load1();
+        LoadRule();
         Dpi.Place(this, owner, overOwner: true);
     }
 
@@ -79,8 +79,8 @@ public sealed class RuleEditForm : Form
         _regexState.Font = new Font(Font.FontFamily, Font.Size - 1f);
         panel.Controls.Add(_regexState);
         y += S(22);
-        // The handler is attached before Load1 fills the text. Setting the text then triggers a
-        // check, and Load1 also calls CheckRegex explicitly for the case where the text is empty
+        // The handler is attached before LoadRule fills the text. Setting the text then triggers a
+        // check, and LoadRule also calls CheckRegex explicitly for the case where the text is empty
         // and unchanged.
         _titleRegex.TextChanged += (_, _) => CheckRegex();
         Row(panel, Loc.T("rule.class"), _className, ref y);
@@ -98,7 +98,7 @@ public sealed class RuleEditForm : Form
         for (int i = 0; i < Theme.Palette.Length; i++) _color.Items.Add(Theme.PaletteName(i));
         Row(panel, Loc.T("rule.color"), _color, ref y);
         _side.DropDownStyle = ComboBoxStyle.DropDownList;
-        // This order (Top, Right, Left, Bottom) must match both switches in Load1 and OnSave.
+        // This order (Top, Right, Left, Bottom) must match both switches in LoadRule and OnSave.
         _side.Items.AddRange(new object[] { Loc.T("rule.side.top"), Loc.T("rule.side.right"),
                                             Loc.T("rule.side.left"), Loc.T("rule.side.bottom") });
         Row(panel, Loc.T("rule.side"), _side, ref y);
@@ -166,7 +166,7 @@ public sealed class RuleEditForm : Form
         var lb = new Label { Text = label, AutoSize = true, Left = S(28), Top = y + S(4) };
         p.Controls.Add(lb);
 
-        // WHY(Overflow): 긴 레이블이 입력란과 겹치면 입력란을 레이블 아래 줄로
+        // 긴 레이블이 입력란과 겹치면 입력란을 레이블 아래 줄로
         // 내린다. 판정은 순수(Theme.LabelOverflows).
         var f = Dpi.FontFor(p.Font, _dpi);
         // A label too wide for the 150px input column pushes the control down one text line plus
@@ -180,26 +180,26 @@ public sealed class RuleEditForm : Form
         y += Math.Max(S(28), c.Height + S(4));
     }
 
-    private void Load1()
+    private void LoadRule()
     {
-        _name.Text = _r.Name ?? "";
-        _exe.Text = _r.Match?.Exe ?? "";
-        _titleContains.Text = _r.Match?.TitleContains ?? "";
-        _titleRegex.Text = _r.Match?.TitleRegex ?? "";
-        _className.Text = _r.Match?.ClassName ?? "";
+        _name.Text = _rule.Name ?? "";
+        _exe.Text = _rule.Match?.Exe ?? "";
+        _titleContains.Text = _rule.Match?.TitleContains ?? "";
+        _titleRegex.Text = _rule.Match?.TitleRegex ?? "";
+        _className.Text = _rule.Match?.ClassName ?? "";
         // Any kind other than "note" (compared case-insensitively), including null, is shown as a
         // label.
-        _kind.SelectedIndex = string.Equals(_r.Action?.Kind, "note", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-        _text.Text = _r.Action?.Text ?? "";
+        _kind.SelectedIndex = string.Equals(_rule.Action?.Kind, "note", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+        _text.Text = _rule.Action?.Text ?? "";
         // An out-of-range stored colour index is clamped into the palette range. For example, 99
         // with 8 colours becomes 7.
-        _color.SelectedIndex = Math.Clamp(_r.Action?.ColorIndex ?? 0, 0, Theme.Palette.Length - 1);
+        _color.SelectedIndex = Math.Clamp(_rule.Action?.ColorIndex ?? 0, 0, Theme.Palette.Length - 1);
         // Any side other than Top, Right or Left maps to index 3, which is Bottom.
-        _side.SelectedIndex = (_r.Action?.Side ?? AnchorSide.Top) switch
+        _side.SelectedIndex = (_rule.Action?.Side ?? AnchorSide.Top) switch
         {
             AnchorSide.Top => 0, AnchorSide.Right => 1, AnchorSide.Left => 2, _ => 3
         };
-        _once.Checked = _r.Once;
+        _once.Checked = _rule.Once;
         CheckRegex();
     }
 
@@ -258,20 +258,20 @@ public sealed class RuleEditForm : Form
                 return;
             }
         }
-        // Nothing is written to _r until every check has passed, so a rejected save leaves the
+        // Nothing is written to _rule until every check has passed, so a rejected save leaves the
         // rule unchanged.
-        _r.Name = _name.Text.Trim();
-        _r.Match = m;
-        _r.Action ??= new RuleAction();
-        _r.Action.Kind = _kind.SelectedIndex == 1 ? "note" : "label";
+        _rule.Name = _name.Text.Trim();
+        _rule.Match = m;
+        _rule.Action ??= new RuleAction();
+        _rule.Action.Kind = _kind.SelectedIndex == 1 ? "note" : "label";
         // The text is stored untrimmed, unlike the match fields.
-        _r.Action.Text = _text.Text;
-        _r.Action.ColorIndex = Math.Clamp(_color.SelectedIndex, 0, Theme.Palette.Length - 1);
-        _r.Action.Side = _side.SelectedIndex switch
+        _rule.Action.Text = _text.Text;
+        _rule.Action.ColorIndex = Math.Clamp(_color.SelectedIndex, 0, Theme.Palette.Length - 1);
+        _rule.Action.Side = _side.SelectedIndex switch
         {
             0 => AnchorSide.Top, 1 => AnchorSide.Right, 2 => AnchorSide.Left, _ => AnchorSide.Bottom
         };
-        _r.Once = _once.Checked;
+        _rule.Once = _once.Checked;
         DialogResult = DialogResult.OK;
         Close();
     }

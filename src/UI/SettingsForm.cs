@@ -130,7 +130,7 @@ public sealed class SettingsForm : Form
             var ids = HotkeyKeys.Ids(kind);
             var combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
             foreach (var k in ids)
-                combo.Items.Add(k == "off" ? Loc.T("set.findKeyOff") : HotkeyKeys.Display(kind, k));
+                combo.Items.Add(k == HotkeyKeys.Off ? Loc.T("set.findKeyOff") : HotkeyKeys.Display(kind, k));
             // A stored key that is not in the list, after normalising, gives −1. That falls back
             // to the first entry so the combo always has a selection.
             combo.SelectedIndex = Math.Max(0, Array.IndexOf(
@@ -403,7 +403,7 @@ public sealed class SettingsForm : Form
             var msgs = new List<string>();
             // Warnings only apply to an active hotkey. When hotkeys are off, or the key is "off",
             // any earlier warning is cleared.
-            if (en && key != "off")
+            if (en && key != HotkeyKeys.Off)
             {
                 if (AppCore.HotkeyTypesCharacter(kind, key)) msgs.Add(Loc.T("set.hotkeyTypes"));
                 if (_core.HotkeyTaken(kind, key)) msgs.Add(Loc.T("set.findKeyBusy"));

@@ -14,7 +14,7 @@ public static class WindowMenu
             if (h == IntPtr.Zero) return IntPtr.Zero;
             // Walks from a child control up to its top-level window so notes match the window they
             // are attached to.
-            nint root = Native.GetAncestor(h, 2); // GA_ROOT
+            nint root = Native.GetAncestor(h, Native.GA_ROOT);
             return root != IntPtr.Zero ? root : h;
         }
         catch { return IntPtr.Zero; }
